@@ -58,7 +58,7 @@ namespace Lib.DataAccess
 
         #region Properties
 
-        public System.Data.Objects.ObjectContext ObjectContext => (this as System.Data.Entity.Infrastructure.IObjectContextAdapter).ObjectContext;
+        public System.Data.Entity.Core.Objects.ObjectContext ObjectContext => (this as System.Data.Entity.Infrastructure.IObjectContextAdapter).ObjectContext;
 
         public DbSet<BlogPost> BlogPosts { get => blogPosts; set => blogPosts = value; }
 

@@ -1,0 +1,9 @@
+namespace Lib.Model
+{
+    public enum AuditState
+    {
+        Added,
+        Deleted,
+        Modified
+    }
+}
