@@ -12,15 +12,13 @@ using LogicService.Contract;
 namespace LogicService
 {
 	[ComposableBehavior]
-	[ServiceBehavior]
+	[ServiceBehavior (InstanceContextMode = InstanceContextMode.PerCall)]
 	public class LogicService : ILogicService
 	{
 		[Import]
 		private Lazy<IUnitOfWork> _unitOfWork;
 		public bool SetData (BlogPost post)
 		{
-			// Lazy<T>.Value yields the same instance on every call, and each method disposes it,
-			// so later calls on this service get a disposed unit of work.
 			using (IUnitOfWork unitOfWork = _unitOfWork.Value) {
 				// do not audit this operation
 				unitOfWork.EnableAuditLog = false;

@@ -4,6 +4,7 @@ using System.ComponentModel.Composition.Hosting;
 using System.Configuration;
 using System.Data.Entity;
 using System.ServiceModel;
+using System.Transactions;
 using Lib.DataAccess;
 using Lib.Global;
 using LogicService.Contract;
@@ -36,6 +37,9 @@ namespace LogicService
 			if (host.Description.Behaviors.Find<ComposableBehaviorAttribute> () == null)
 				host.Description.Behaviors.Add (new ComposableBehaviorAttribute ());
 			host.Open ();
+			// Mono's ServiceHost.Open leaves an ambient transaction on this thread, which every
+			// database connection opened here after would enlist in.
+			Transaction.Current = null;
 			return host;
 		}
 

@@ -22,6 +22,7 @@ namespace Lib.DataAccess
     /// and shares it with every repository it hands out.
     /// </summary>
     [Export(typeof(IContext))]
+    [PartCreationPolicy(CreationPolicy.NonShared)]
     public class BlogContext : DbContext, IContext, ISnapshotManager
     {
         #region Fields

@@ -9,6 +9,7 @@ namespace Lib.DataAccess.Implementation
     using System.Linq;
 
     [Export(typeof(IUnitOfWork))]
+    [PartCreationPolicy(CreationPolicy.NonShared)]
     public class UnitOfWork : IUnitOfWork, IDisposable
     {
         /// <summary>
