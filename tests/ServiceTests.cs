@@ -43,5 +43,13 @@ namespace Tests
 			}
 			Assert.Equal ("stored", client.GetBlogPosts ().Single (p => p.Id == post.Id).Title);
 		}
+
+		[Fact]
+		public void SetDataOnANewPostAnswersFalseAndStoresNothing ()
+		{
+			var post = new BlogPost { Id = Guid.NewGuid (), Title = "new" };
+			Assert.False (client.SetData (post));
+			Assert.DoesNotContain (client.GetBlogPosts (), p => p.Id == post.Id);
+		}
 	}
 }

@@ -31,7 +31,7 @@ namespace LogicService
 					
 					repository.Add(post);
 					
-					var p = repository.FindSingle(b=> b.Id == post.Id);
+					var p = post;
 					p.Title = "I am changed!!";
 					repository.Update(p);
 					
