@@ -109,7 +109,7 @@ namespace Tests
                 Assert.Contains("first", audits.Single(a => a.AuditState == AuditState.Added).NewValue);
                 var update = audits.Single(a => a.AuditState == AuditState.Modified);
                 Assert.Equal(new[] { "Title", "first", "second" }, new[] { update.ColumnName, update.OriginalValue, update.NewValue });
-                Assert.Single(audits, a => a.AuditState == AuditState.Deleted && a.TableName == "BlogPost");
+                Assert.Contains("second", audits.Single(a => a.AuditState == AuditState.Deleted && a.TableName == "BlogPost").NewValue);
 
                 var auditCount = unitOfWork.GetRepository<Audit>().Count();
                 unitOfWork.EnableAuditLog = false;

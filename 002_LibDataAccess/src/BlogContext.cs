@@ -185,7 +185,7 @@ namespace Lib.DataAccess
             }
             else if (dbEntry.State == EntityState.Deleted)
             {
-                // For Deletes, we need to record old values dispite only Key gets recorded.
+                // For Deletes, record the original values.
                 result.Add(new Audit()
                 {
                     Id = Guid.NewGuid(),
@@ -193,7 +193,7 @@ namespace Lib.DataAccess
                     AuditState = AuditState.Deleted,
                     TableName = tableName,
                     RecordID = dbEntry.OriginalValues.GetValue<object>(keyName).ToString(),
-                    NewValue = ToXmlString(dbEntry.OriginalValues.ToObject().ToString())
+                    NewValue = ToXmlString(dbEntry.OriginalValues.ToObject())
                 });
             }
             else if (dbEntry.State == EntityState.Modified)
