@@ -84,6 +84,13 @@ namespace Tests
                 unitOfWork.Redo();
                 Assert.Equal("b3", b.Title);
                 Assert.Equal(1, unitOfWork.Commit());
+
+                var c = new BlogPost { Id = Guid.NewGuid(), Title = "c" };
+                posts.Add(c);
+                unitOfWork.UnDo();
+                c.Title = "c2";
+                Assert.Equal(0, unitOfWork.Commit());
+                Assert.Null(Read(c.Id));
             }
             Assert.Equal("a2", Read(a.Id).Title);
             Assert.Equal("b3", Read(b.Id).Title);

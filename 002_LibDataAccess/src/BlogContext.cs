@@ -280,7 +280,7 @@ namespace Lib.DataAccess
         /// <summary>
         /// Reverts the newest snapshot and moves it to the redo stack. Modified entries get their
         /// original current values back, deleted entries get their original values reloaded from
-        /// the database, and all of them end up Unchanged.
+        /// the database, added entries are detached, and the others end up Unchanged.
         /// </summary>
         public void UnDo()
         {
@@ -310,7 +310,7 @@ namespace Lib.DataAccess
                         entry.OriginalValues.SetValues(dbValues);
                     }
 
-                    entry.State = EntityState.Unchanged;
+                    entry.State = data.State == EntityState.Added ? EntityState.Detached : EntityState.Unchanged;
                 }
 
                 Configuration.AutoDetectChangesEnabled = isAutoTrackingEnabled;
