@@ -3,6 +3,7 @@ namespace Tests
     using Lib.DataAccess;
     using Lib.DataAccess.Interfaces;
     using Lib.Model;
+    using LogicService;
     using System;
     using System.Linq;
     using Xunit;
@@ -53,6 +54,18 @@ namespace Tests
             }
             Assert.Equal("a2", Read(a.Id).Title);
             Assert.Null(Read(b.Id));
+
+            var container = Program.CreateContainer();
+            var c = new BlogPost { Id = Guid.NewGuid(), Title = "c" };
+            using (var first = container.GetExportedValue<IUnitOfWork>())
+            using (var second = container.GetExportedValue<IUnitOfWork>())
+            {
+                var posts = first.GetRepository<BlogPost>();
+                second.GetRepository<BlogPost>();
+                posts.Add(c);
+                first.Commit();
+            }
+            Assert.Equal("c", Read(c.Id).Title);
         }
 
         [Fact]
@@ -83,6 +96,9 @@ namespace Tests
                 Assert.Equal("b", b.Title);
                 unitOfWork.Redo();
                 Assert.Equal("b3", b.Title);
+                unitOfWork.UnDo();
+                Assert.Equal("b", b.Title);
+                unitOfWork.Redo();
                 Assert.Equal(1, unitOfWork.Commit());
 
                 var c = new BlogPost { Id = Guid.NewGuid(), Title = "c" };

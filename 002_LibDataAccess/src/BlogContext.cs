@@ -318,8 +318,9 @@ namespace Lib.DataAccess
         }
 
         /// <summary>
-        /// Reapplies the newest undone snapshot. Each entry gets its recorded state back; modified
-        /// entries also get their recorded current and original values.
+        /// Reapplies the newest undone snapshot and moves it back to the undo stack. Each entry gets
+        /// its recorded state back; modified entries also get their recorded current and original
+        /// values.
         /// </summary>
         public void Redo()
         {
@@ -330,6 +331,7 @@ namespace Lib.DataAccess
                 Configuration.AutoDetectChangesEnabled = false;
 
                 IEnumerable<SnapData> lastSnapshot = _redoDoList.Pop();
+                _unDoList.Push(lastSnapshot);
                 if (null != lastSnapshot && lastSnapshot.Count() > 0)
                 {
                     foreach (SnapData data in lastSnapshot)

@@ -14,6 +14,7 @@ namespace Lib.DataAccess.Implementation
     /// entity type.
     /// </summary>
     [Export(typeof(IRepository<>))]
+    [PartCreationPolicy(CreationPolicy.NonShared)]
     public class Repository<T> : IRepository<T> where T : class
     {
         private IContext _context;
