@@ -36,7 +36,7 @@ namespace Lib.DataAccess
         /// Holds snapshots popped by UnDo so Redo can apply them again. TakeSnapshot and
         /// ClearSnapshots empty it.
         /// </summary>
-        private Stack<IEnumerable<SnapData>> _redoDoList = new Stack<IEnumerable<SnapData>>();
+        private Stack<IEnumerable<SnapData>> _redoList = new Stack<IEnumerable<SnapData>>();
         private DbSet<BlogPost> blogPosts;
         private DbSet<Category> categories;
         private DbSet<Audit> audits;
@@ -247,7 +247,7 @@ namespace Lib.DataAccess
         /// </summary>
         public void TakeSnapshot()
         {
-            _redoDoList.Clear();
+            _redoList.Clear();
 
             if (!Configuration.AutoDetectChangesEnabled)
                 ChangeTracker.DetectChanges();
@@ -263,7 +263,7 @@ namespace Lib.DataAccess
                     if (entry.Entity != null && !_unDoList.Any(v => v.Any(s => s.Entity.Equals(entry.Entity))))
                         snapData.Add(new SnapData()
                         {
-                            OrginalValue = (entry.State == EntityState.Deleted || entry.State == EntityState.Modified) ? entry.OriginalValues == null ? (object)entry.GetDatabaseValues() : entry.OriginalValues.ToObject() : null,
+                            OrginalValue = (entry.State == EntityState.Deleted || entry.State == EntityState.Modified) ? entry.OriginalValues == null ? entry.GetDatabaseValues() : entry.OriginalValues.ToObject() : null,
                             Value = (entry.State == EntityState.Added || entry.State == EntityState.Modified) ? entry.CurrentValues.ToObject() : null,
                             State = entry.State,
                             Entity = entry.Entity
@@ -292,7 +292,7 @@ namespace Lib.DataAccess
                 Configuration.AutoDetectChangesEnabled = false;
 
                 IEnumerable<SnapData> lastSnapshot = _unDoList.Pop();
-                _redoDoList.Push(lastSnapshot);
+                _redoList.Push(lastSnapshot);
                 foreach (SnapData data in lastSnapshot)
                 {
                     DbEntityEntry entry = this.Entry(data.Entity);
@@ -330,7 +330,7 @@ namespace Lib.DataAccess
 
                 Configuration.AutoDetectChangesEnabled = false;
 
-                IEnumerable<SnapData> lastSnapshot = _redoDoList.Pop();
+                IEnumerable<SnapData> lastSnapshot = _redoList.Pop();
                 _unDoList.Push(lastSnapshot);
                 if (null != lastSnapshot && lastSnapshot.Count() > 0)
                 {
@@ -358,14 +358,14 @@ namespace Lib.DataAccess
 
         public bool CanUndo() => _unDoList.Count > 0;
 
-        public bool CanRedo() => _redoDoList.Count > 0;
+        public bool CanRedo() => _redoList.Count > 0;
 
         /// <summary>
         /// Commit calls this after a successful save.
         /// </summary>
         public void ClearSnapshots()
         {
-            _redoDoList.Clear();
+            _redoList.Clear();
             _unDoList.Clear();
         }
 
