@@ -15,7 +15,7 @@ namespace Lib.DataAccess
             #region Categories
 
             // Ids are new Guids on each run, so category ids differ after every reseed.
-            var dotNetCategory = new Category { Id = Guid.NewGuid(), Name = ".NET Framework" }; ;
+            var dotNetCategory = new Category { Id = Guid.NewGuid(), Name = ".NET Framework" };
             var sqlServerCategory = new Category { Id = Guid.NewGuid(), Name = "SQL Server" };
             var jQueryCategory = new Category { Id = Guid.NewGuid(), Name = "jQuery" };
 

@@ -31,9 +31,8 @@ namespace LogicService
 					
 					repository.Add(post);
 					
-					var p = post;
-					p.Title = "I am changed!!";
-					repository.Update(p);
+					post.Title = "I am changed!!";
+					repository.Update(post);
 					
 					//not really interested in the actual title changed?
 					//so let the changes be undone repeatedly as we continue to make
